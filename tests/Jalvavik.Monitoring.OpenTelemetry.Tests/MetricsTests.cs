@@ -3,6 +3,7 @@ namespace Jalvavik.Monitoring.OpenTelemetry.Tests
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using Jalvavik.Monitoring.Abstract;
     using global::OpenTelemetry;
     using global::OpenTelemetry.Metrics;
     using Xunit;
@@ -11,7 +12,7 @@ namespace Jalvavik.Monitoring.OpenTelemetry.Tests
     {
         private readonly List<MetricSnapshot> _exported = new List<MetricSnapshot>();
 
-        private IEnumerable<MetricPoint> Record(Action<Abstract.IMonitoringServiceSink> record, string name)
+        private IEnumerable<MetricPoint> Record(Action<IMonitoringServiceSink> record, string name)
         {
             var options = Sink.Options("Shop-Api");
             options.ConfigureMeterProvider = metrics => metrics.AddInMemoryExporter(_exported);
