@@ -37,6 +37,7 @@ using (source.StartActivity("checkout"))
     sink.RecordDuration("checkout_duration", TimeSpan.FromMilliseconds(1.5), "ns", null, "Checkout duration");
 }
 
-// The sink's own logs leave in 5-second batches; stopping the host flushes traces and metrics.
+// The sink's own logs leave in 5-second batches; disposing the host at the end flushes
+// traces and metrics.
 await Task.Delay(TimeSpan.FromSeconds(6));
 await host.StopAsync();
