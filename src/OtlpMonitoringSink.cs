@@ -101,14 +101,14 @@ namespace Jalvavik.Monitoring.OpenTelemetry
             // here, so its exporter lives for the process.
             var loggerFactory = LoggerFactory.Create(builder =>
             {
-                builder.AddOpenTelemetry(n =>
+                builder.AddOpenTelemetry(loggerOptions =>
                     {
-                        n.IncludeFormattedMessage = true;
-                        n.IncludeScopes = true;
+                        loggerOptions.IncludeFormattedMessage = true;
+                        loggerOptions.IncludeScopes = true;
                         // Logs reuse the trace exporter settings, so they go to
                         // OtlpTracesEndpoint, not the metrics endpoint.
-                        n.SetResourceBuilder(OtlpResourceBuilder)
-                            .AddOtlpExporter(l => ConfigureTracingExporter(l));
+                        loggerOptions.SetResourceBuilder(OtlpResourceBuilder)
+                            .AddOtlpExporter(exporterOptions => ConfigureTracingExporter(exporterOptions));
                     });
 
                 // The sink passes every level through; filtering, if any, comes from the level
@@ -164,7 +164,7 @@ namespace Jalvavik.Monitoring.OpenTelemetry
                         options.IncludeFormattedMessage = true;
                         options.IncludeScopes = true;
                         options.SetResourceBuilder(OtlpResourceBuilder)
-                            .AddOtlpExporter(l => ConfigureTracingExporter(l));
+                            .AddOtlpExporter(exporterOptions => ConfigureTracingExporter(exporterOptions));
                     });
 
                 builder.SetMinimumLevel(LogLevel.Trace);
