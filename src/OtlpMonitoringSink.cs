@@ -184,36 +184,26 @@ namespace Jalvavik.Monitoring.OpenTelemetry
         /// </summary>
         private LogLevel GetLogLevel(MonitoringLogLevel logLevel)
         {
-            LogLevel l;
             switch (logLevel)
             {
                 case MonitoringLogLevel.Trace:
-                    l = LogLevel.Trace;
-                    break;
+                    return LogLevel.Trace;
                 case MonitoringLogLevel.Debug:
-                    l = LogLevel.Debug;
-                    break;
+                    return LogLevel.Debug;
                 case MonitoringLogLevel.Information:
-                    l = LogLevel.Information;
-                    break;
+                    return LogLevel.Information;
                 case MonitoringLogLevel.Warning:
-                    l = LogLevel.Warning;
-                    break;
+                    return LogLevel.Warning;
                 case MonitoringLogLevel.Error:
-                    l = LogLevel.Error;
-                    break;
+                    return LogLevel.Error;
                 case MonitoringLogLevel.Critical:
-                    l = LogLevel.Critical;
-                    break;
+                    return LogLevel.Critical;
                 case MonitoringLogLevel.None:
-                    l = LogLevel.None;
-                    break;
+                    return LogLevel.None;
                 // Values outside the known members map to Debug instead of failing.
                 default:
-                    l = LogLevel.Debug;
-                    break;
+                    return LogLevel.Debug;
             }
-            return l;
         }
 
         /// <summary>
